@@ -1,7 +1,6 @@
 // The host's part, which BepInEx and Unity play in the game: it loads the plug-in through the loader
 // stand-in and runs frames on commands typed one a line. The tests drive the plug-in through it too.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -17,7 +16,6 @@ namespace Example
         public const float FrameSeconds = 0.1f;
 
         public readonly BaseUnityPlugin Plugin = Chainloader.LoadPlugins(Assembly.Load("OdinsVision")).Single();
-        private readonly Dictionary<string, Character> Characters = new Dictionary<string, Character>();
 
         public static void Main()
         {
@@ -36,6 +34,7 @@ namespace Example
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string command = words.FirstOrDefault();
             string argument = words.Length == 2 ? words[1] : null;
+            Character character = Character.GetAllCharacters().Find(candidate => candidate.name == argument);
             if (command == null)
             {
                 return;
@@ -45,7 +44,7 @@ namespace Example
             {
                 Show();
             }
-            else if ((command == "spawn" || command == "player") && argument != null && !Characters.ContainsKey(argument))
+            else if ((command == "spawn" || command == "player") && argument != null && character == null)
             {
                 Spawn(argument, command == "player");
             }
@@ -60,7 +59,7 @@ namespace Example
                     Engine.RunFrame(FrameSeconds);
                 }
             }
-            else if ((command == "die" || command == "remove") && argument != null && Characters.TryGetValue(argument, out Character character))
+            else if ((command == "die" || command == "remove") && character != null)
             {
                 if (command == "die")
                 {
@@ -69,7 +68,6 @@ namespace Example
                 else
                 {
                     Object.Destroy(character.gameObject);
-                    Characters.Remove(argument);
                 }
             }
             else
@@ -96,7 +94,6 @@ namespace Example
             Material hiddenSkin = new Material(name + "_hidden_skin", "_Color");
             hiddenSkin.SetColor("_Color", ownColor);
             hiddenPart.AddComponent<Renderer>().sharedMaterials = new[] { hiddenSkin };
-            Characters.Add(name, character);
             return character;
         }
 
