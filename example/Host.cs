@@ -34,11 +34,12 @@ namespace Example
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string command = words.FirstOrDefault();
             string argument = words.Length == 2 ? words[1] : null;
-            Character character = Character.GetAllCharacters().Find(candidate => candidate.name == argument);
             if (command == null)
             {
                 return;
             }
+
+            Character character = Character.GetAllCharacters().Find(candidate => candidate.name == argument);
 
             if (command == "show" && words.Length == 1)
             {
